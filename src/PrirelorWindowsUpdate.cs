@@ -169,10 +169,10 @@ internal static class PrirelorWindowsUpdate
             throw new IOException("The temporary ERP update path already exists.");
 
         // installWouldBeLost becomes true once the original folder has been moved aside, and
-        // previousStillInUse becomes true once the staging copy sits at the target. The catch
+        // replacementPublished becomes true once the staging copy sits at the target. The catch
         // block uses both flags to choose its undo steps.
         var installWouldBeLost = false;
-        var previousStillInUse = false;
+        var replacementPublished = false;
         try
         {
             // The whole verified copy is prepared before the first final-path change. A failed attempt cannot publish a mixed update.
@@ -209,7 +209,7 @@ internal static class PrirelorWindowsUpdate
             RefuseRunningApp();
             VerifyRegularPath(Path.Combine(previous, ProgramName));
             Directory.Move(stage, target);
-            previousStillInUse = true;
+            replacementPublished = true;
             // If this final check fails, the catch block moves the new folder back to the staging
             // path and restores the original.
             VerifyReplacement(target, release, product, wanted);
@@ -223,7 +223,7 @@ internal static class PrirelorWindowsUpdate
                 {
                     // Moving the new copy back to the staging path lets the finally block delete
                     // it.
-                    if (previousStillInUse) Directory.Move(target, stage);
+                    if (replacementPublished) Directory.Move(target, stage);
                     Directory.Move(previous, target);
                 }
                 catch (Exception rollbackError)
