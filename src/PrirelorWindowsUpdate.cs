@@ -520,7 +520,7 @@ internal static class PrirelorWindowsUpdate
                     var relative = entry.FullName.Replace('/', '\\');
                     // A trailing separator marks a directory entry, which is only created and is
                     // not returned in the list.
-                    var directory = relative.EndsWith("\\", StringComparison.Ordinal);
+                    var isDirectory = relative.EndsWith("\\", StringComparison.Ordinal);
                     var parts = relative.TrimEnd('\\').Split('\\');
                     foreach (var part in parts)
                     {
@@ -530,7 +530,7 @@ internal static class PrirelorWindowsUpdate
                     var destination = Path.GetFullPath(Path.Combine(target, Path.Combine(parts)));
                     if (!destination.StartsWith(target + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !normalized.Add(destination))
                         throw new InvalidDataException("The ERP archive contains conflicting paths.");
-                    if (directory)
+                    if (isDirectory)
                     {
                         Directory.CreateDirectory(destination);
                         continue;
